@@ -40,10 +40,9 @@ namespace PlatanBrowserW
         }
 
         /// <summary>
-        /// Async void: callers cannot await it, so tabs restored in a loop may be added to the
-        /// Pivot in a different order from the file.
+        /// Completes once the tab is in the Pivot, so tabs restored in a loop keep the file's order.
         /// </summary>
-        private async void AddNewTab(string url)
+        private async Task AddNewTab(string url)
         {
             var webView = new WebView2
             {
@@ -108,12 +107,12 @@ namespace PlatanBrowserW
                     foreach (var url in urls)
                     {
                         if (Uri.TryCreate(url, UriKind.Absolute, out var uri))
-                            AddNewTab(uri.ToString());
+                            await AddNewTab(uri.ToString());
                     }
                 }
             } catch (Exception) { }
-            // AddNewTab adds its tab only after its own await, so this count can still be zero
-            // here even when saved tabs are on their way.
+            // Each restored tab is already in the Pivot here, so the start tab is added only when
+            // none was restored.
             if (BrowserTabs.Items.Count == 0)
                 await AddStartTab();
         }
