@@ -145,7 +145,9 @@ namespace PlatanBrowserW
             // https targets are followed, and anything else is ignored.
             webView.WebMessageReceived += (sender, args) =>
             {
-                string url = args.TryGetWebMessageAsString();
+                string url;
+                // A message that is not a string makes the getter throw; it is ignored too.
+                try { url = args.TryGetWebMessageAsString(); } catch (ArgumentException) { return; }
                 if (!string.IsNullOrWhiteSpace(url) &&
                     Uri.TryCreate(url, UriKind.Absolute, out var target) &&
                     (target.Scheme == Uri.UriSchemeHttp || target.Scheme == Uri.UriSchemeHttps))
