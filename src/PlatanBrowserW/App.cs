@@ -1,7 +1,5 @@
 using Microsoft.UI.Xaml;
-using Microsoft.Windows.ApplicationModel.DynamicDependency;
 using Windows.Win32;
-using WinRT;
 
 namespace PlatanBrowserW;
 public partial class App : Application

@@ -1,8 +1,6 @@
 using Microsoft.UI.Xaml;
-using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Controls;
 using System;
-using IOPath = System.IO.Path;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -10,7 +8,6 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.Web.WebView2.Core;
-using Windows.UI.Popups;
 
 namespace PlatanBrowserW
 {
