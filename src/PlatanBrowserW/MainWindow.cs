@@ -153,13 +153,7 @@ namespace PlatanBrowserW
                 }
             };
 
-            var startPageContent =
-                File
-                .ReadAllText(Path.Combine(AppContext
-                .BaseDirectory,
-                "Assets",
-                "start.html"))
-                ;
+            var startPageContent = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Assets", "start.html"));
             // The start page is loaded from a string, so its Source is not a web address and the
             // address bar may show something else for it.
             webView.NavigateToString(startPageContent);
