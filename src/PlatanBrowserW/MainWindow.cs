@@ -264,7 +264,7 @@ namespace PlatanBrowserW
 
         private void CloseTabButton_Click(object sender, RoutedEventArgs e)
         {
-            if (sender is Button closeButton)
+            if (sender is Button)
             {
                 var currentWebView = GetCurrentWebView();
                 // With no tab selected this passes null, and the lookup then matches no tab.
