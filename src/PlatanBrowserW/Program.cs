@@ -2,8 +2,6 @@
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Dispatching;
 using System.Threading;
-using Microsoft.Windows.ApplicationModel.DynamicDependency;
-using WinRT;
 
 namespace PlatanBrowserW;
 public static class Program
